@@ -1,7 +1,13 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace GalbeVio.Tests;
@@ -9,6 +15,7 @@ namespace GalbeVio.Tests;
 public sealed class WindowTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("solneto-test").FullName;
+    readonly WebApplication _server;
 
     public WindowTests()
     {
@@ -17,6 +24,9 @@ public sealed class WindowTests : IDisposable
         Install = Path.Combine(_dir, "install");
         new LauncherSettings { InstallPath = Install }.Save();
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9"); // nothing listens there
+
+        _server = PatchServer.Build(["--urls", "http://127.0.0.1:0", "--root", Sample(), "--Logging:LogLevel:Default=Warning"]);
+        Task.Run(() => _server.StartAsync()).GetAwaiter().GetResult();
     }
 
     string Install { get; }
@@ -24,10 +34,34 @@ public sealed class WindowTests : IDisposable
     public void Dispose()
     {
         HttpClient.DefaultProxy = new WebProxy();
+        Task.Run(() => _server.StopAsync()).GetAwaiter().GetResult();
         Directory.Delete(_dir, true);
     }
 
+    static string Sample([CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(here, "..", "..", "stubs", "PatchServer", "sample"));
+
+    /// <summary>The launcher reaches patch.game.example through the stand-in, as with http_proxy.</summary>
+    void UseServer() => HttpClient.DefaultProxy = new WebProxy(_server.Urls.First());
+
+    /// <summary>Lays the sample's files into the install folder as an update would.</summary>
+    void InstallSample()
+    {
+        var files = Path.Combine(Sample(), "files");
+        foreach (var f in Directory.EnumerateFiles(files, "*", SearchOption.AllDirectories))
+        {
+            var r = new RemoteFile(Path.GetRelativePath(files, f), "", "", 0);
+            if (r.Prefix == "-")
+                continue;
+            var to = Path.Combine(Install, r.RealName);
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(f, to);
+        }
+    }
+
     static string Text(Window w, string name) => w.FindControl<TextBlock>(name)!.Text ?? "";
+
+    static void Press(Window w, string button) => w.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     static async Task Until(Window w, Func<bool> done)
     {
@@ -36,13 +70,97 @@ public sealed class WindowTests : IDisposable
         Assert.True(done(), "Status: " + Text(w, "StatusText"));
     }
 
-    [AvaloniaFact]
-    public async Task CheckWithNoServerOffersRetry()
+    static Task Status(Window w, string start) => Until(w, () => Text(w, "StatusText").StartsWith(start));
+
+    static MainWindow Open()
     {
         var w = new MainWindow();
         w.Show();
+        return w;
+    }
 
-        await Until(w, () => Text(w, "StatusText").StartsWith("Could not check for updates: "));
+    [AvaloniaFact]
+    public async Task RetryChecksAgainAfterAFailedCheck()
+    {
+        var w = Open();
+        await Status(w, "Could not check for updates: ");
         Assert.Equal("Retry", Text(w, "PlayText"));
+
+        UseServer();
+        Press(w, "PlayButton");
+        await Status(w, "Install available: 5 files, 0.0 MB.");
+        Assert.Equal("Install", Text(w, "PlayText"));
+    }
+
+    [AvaloniaFact]
+    public async Task InstallDownloadsDeletesAndLeavesAPresentPlusFile()
+    {
+        Directory.CreateDirectory(Path.Combine(Install, "data"));
+        File.WriteAllText(Path.Combine(Install, "data", "old.mul"), "retired");
+        File.WriteAllText(Path.Combine(Install, "settings.cfg"), "mine");
+        UseServer();
+        var w = Open();
+        await Status(w, "Install available: 5 files");
+
+        Press(w, "PlayButton");
+        await Status(w, "Up to date (version 1.0.0). Ready to play!");
+        Assert.Equal("Play", Text(w, "PlayText"));
+        Assert.False(File.Exists(Path.Combine(Install, "data", "old.mul")));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(Install, "settings.cfg")));
+        Assert.Equal(File.ReadAllText(Path.Combine(Sample(), "files", "data", "sound.mul")),
+            File.ReadAllText(Path.Combine(Install, "data", "sound.mul")));
+        Assert.True(File.Exists(Path.Combine(Install, "ClassicUO-linux", "cuo")));
+        Assert.False(File.Exists(Path.Combine(Install, "Razor.dll")));
+    }
+
+    [AvaloniaFact]
+    public async Task PlayStartsTheClientAndCloses()
+    {
+        InstallSample();
+        UseServer();
+        var w = Open();
+        await Status(w, "Up to date");
+
+        Press(w, "PlayButton");
+        var args = Path.Combine(Install, "ClassicUO-linux", "cuo.args");
+        await Until(w, () => File.Exists(args) && !w.IsVisible);
+        Assert.Equal(["-uopath", Install, "-ip", "shard.example", "-port", "2595", "-plugins", ""], File.ReadAllLines(args));
+    }
+
+    [AvaloniaFact]
+    public async Task VerifyFindsAChangeTheHashCacheHid()
+    {
+        InstallSample();
+        UseServer();
+        var w = Open();
+        await Status(w, "Up to date");
+
+        // Same size and time: only a fresh hash tells the file changed.
+        var map = Path.Combine(Install, "map0.mul");
+        var time = File.GetLastWriteTimeUtc(map);
+        File.WriteAllText(map, File.ReadAllText(map).ToUpperInvariant());
+        File.SetLastWriteTimeUtc(map, time);
+
+        Press(w, "VerifyButton");
+        await Status(w, "Update available: 1 files");
+    }
+
+    [AvaloniaFact]
+    public async Task CancelStopsADownload()
+    {
+        UseServer();
+        var w = Open();
+        await Status(w, "Install available");
+
+        // A server that takes the request and never answers holds the download open.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+        Press(w, "PlayButton");
+        w.UpdateLayout(); // lays out the x beside the status, shown while busy
+        w.MouseDown(new Point(630, 494), MouseButton.Left);
+        await Status(w, "Cancelled. Press Update to continue later.");
+        Assert.Equal("Install", Text(w, "PlayText"));
+        silent.Stop();
     }
 }
