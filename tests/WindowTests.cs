@@ -7,6 +7,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
@@ -38,7 +39,7 @@ public sealed class WindowTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    static string Sample([CallerFilePath] string here = "") =>
+    internal static string Sample([CallerFilePath] string here = "") =>
         Path.GetFullPath(Path.Combine(here, "..", "..", "stubs", "PatchServer", "sample"));
 
     /// <summary>The launcher reaches patch.game.example through the stand-in, as with http_proxy.</summary>
@@ -57,6 +58,15 @@ public sealed class WindowTests : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(to)!);
             File.Copy(f, to);
         }
+    }
+
+    /// <summary>A server that takes each request and never answers, holding a check or download open.</summary>
+    static TcpListener Silent()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+        return silent;
     }
 
     static string Text(Window w, string name) => w.FindControl<TextBlock>(name)!.Text ?? "";
@@ -152,15 +162,59 @@ public sealed class WindowTests : IDisposable
         var w = Open();
         await Status(w, "Install available");
 
-        // A server that takes the request and never answers holds the download open.
-        var silent = new TcpListener(IPAddress.Loopback, 0);
-        silent.Start();
-        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+        using var silent = Silent();
         Press(w, "PlayButton");
         w.UpdateLayout(); // lays out the x beside the status, shown while busy
         w.MouseDown(new Point(630, 494), MouseButton.Left);
         await Status(w, "Cancelled. Press Update to continue later.");
         Assert.Equal("Install", Text(w, "PlayText"));
-        silent.Stop();
+    }
+
+    [AvaloniaFact]
+    public async Task TheSavedFolderIsLoadedAndShownByTheNextWindow()
+    {
+        Assert.True(File.Exists(Path.Combine(_dir, "config", "solneto", "launcher.json")));
+        var w = Open();
+        await Until(w, () => Text(w, "FolderText") == "Installing to: " + Install);
+    }
+
+    [AvaloniaFact]
+    public async Task WebsiteAndDiscordOpenInTheBrowser()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var log = Path.Combine(_dir, "urls.txt");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Sample(), "..", "..") + ":" + path);
+        Environment.SetEnvironmentVariable("XDG_OPEN_LOG", log);
+        try
+        {
+            var w = Open();
+            var links = w.GetVisualDescendants().OfType<Button>().ToDictionary(b => b.Content as string ?? "");
+            links["Website"].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(w, () => File.Exists(log));
+            links["Discord"].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(w, () => File.ReadAllLines(log).Length == 2);
+            Assert.Equal(["https://game.example", "https://discord.gg/INVITE_CODE"], File.ReadAllLines(log));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("XDG_OPEN_LOG", null);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task MinimizeAndCloseImagesControlTheWindow()
+    {
+        using var silent = Silent();
+        var w = Open();
+        await Status(w, "Contacting");
+
+        w.MouseDown(new Point(734, 24), MouseButton.Left);
+        w.MouseUp(new Point(734, 24), MouseButton.Left);
+        Assert.Equal(WindowState.Minimized, w.WindowState);
+
+        w.MouseDown(new Point(774, 24), MouseButton.Left);
+        await Status(w, "Cancelled.");
+        Assert.False(w.IsVisible);
     }
 }
