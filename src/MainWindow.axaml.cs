@@ -68,9 +68,14 @@ public partial class MainWindow : Window
             {
                 // Forget what we think we know about local files.
                 var cache = Path.Combine(this._settings.InstallPath, ".galbevio-cache.json");
-                // File.Delete does nothing if the file is absent. The fresh Patcher is built after
-                // the delete, while the version and remote list from the first instance are kept.
-                File.Delete(cache);
+                // File.Delete throws when the install folder does not exist yet, so an absent cache
+                // is skipped. The fresh Patcher is built after the delete, while the version and
+                // remote list from the first instance are kept.
+                if (File.Exists(cache))
+                {
+                    File.Delete(cache);
+                }
+
                 patcher = new Patcher("patch.game.example", 2596, this._settings.InstallPath);
             }
 

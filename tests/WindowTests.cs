@@ -71,7 +71,12 @@ public sealed class WindowTests : IDisposable
 
     static string Text(Window w, string name) => w.FindControl<TextBlock>(name)!.Text ?? "";
 
-    static void Press(Window w, string button) => w.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    /// <summary>Clears the status first, so that a wait sees the press's own outcome.</summary>
+    static void Press(Window w, string button)
+    {
+        w.FindControl<TextBlock>("StatusText")!.Text = "";
+        w.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
 
     static async Task Until(Window w, Func<bool> done)
     {
@@ -140,9 +145,14 @@ public sealed class WindowTests : IDisposable
     [AvaloniaFact]
     public async Task VerifyFindsAChangeTheHashCacheHid()
     {
-        InstallSample();
         UseServer();
         var w = Open();
+        await Status(w, "Install available");
+        Press(w, "VerifyButton"); // before the install folder exists
+        await Status(w, "Install available");
+
+        InstallSample();
+        Press(w, "VerifyButton");
         await Status(w, "Up to date");
 
         // Same size and time: only a fresh hash tells the file changed.
