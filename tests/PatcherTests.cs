@@ -28,7 +28,8 @@ public sealed class PatcherTests : IDisposable
 
     static string Md5(string text) => Convert.ToHexString(MD5.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
 
-    static readonly string[] Loopback = ["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"];
+    /// <summary>Arguments that start a test server on a free loopback port, quietly.</summary>
+    internal static readonly string[] Loopback = ["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"];
 
     static async Task<WebApplication> Serve(WebApplication app)
     {

@@ -26,7 +26,7 @@ public sealed class WindowTests : IDisposable
         new LauncherSettings { InstallPath = Install }.Save();
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9"); // nothing listens there
 
-        _server = PatchServer.Build(["--urls", "http://127.0.0.1:0", "--root", Sample(), "--Logging:LogLevel:Default=Warning"]);
+        _server = PatchServer.Build([.. PatcherTests.Loopback, "--root", Sample()]);
         Task.Run(() => _server.StartAsync()).GetAwaiter().GetResult();
     }
 
