@@ -3,6 +3,9 @@ using Avalonia.Headless;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(GalbeVio.Tests.TestApp))]
+// One application for all tests: per-test isolation disposes the fonts while an earlier test's
+// window may still be drawing, which left later windows without system fonts.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 // The tests share the settings folder variable and HttpClient.DefaultProxy, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
