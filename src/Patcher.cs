@@ -127,7 +127,15 @@ public sealed class Patcher
         return list;
     }
 
-    public string LocalPath(RemoteFile f) => Path.Combine(_root, f.RealName.Replace('/', Path.DirectorySeparatorChar));
+    public string LocalPath(RemoteFile f)
+    {
+        var path = Path.Combine(_root, f.RealName.Replace('/', Path.DirectorySeparatorChar));
+        // A name with ".." segments or a root would reach files outside the install folder.
+        var rel = Path.GetRelativePath(_root, path);
+        if (rel == ".." || rel.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(rel))
+            throw new IOException($"{f.RealName} is outside the install folder");
+        return path;
+    }
 
     /// <summary>Compare manifest against local files and return what needs to change.</summary>
     public async Task<List<PatchItem>> PlanAsync(
@@ -176,7 +184,7 @@ public sealed class Patcher
         return plan;
     }
 
-    /// <summary>Execute a plan; progress reports files done out of total, with current file name and bytes.</summary>
+    /// <summary>Execute a plan; progress reports the files done before the current one out of total, with current file name and bytes.</summary>
     public async Task ApplyAsync(
         IReadOnlyList<PatchItem> plan,
         IProgress<(int done, int total, string file, long readBytes, long totalBytes)>? progress,
@@ -191,7 +199,7 @@ public sealed class Patcher
             if (item.Action == PatchAction.Delete)
             {
                 File.Delete(path);
-                progress?.Report((++done, plan.Count, item.File.RealName, 0, 0));
+                progress?.Report((done++, plan.Count, item.File.RealName, 0, 0));
                 continue;
             }
 
@@ -225,7 +233,7 @@ public sealed class Patcher
 
             File.Move(part, path, overwrite: true);
             _cache.Forget(path);
-            progress?.Report((++done, plan.Count, item.File.RealName, item.File.Size, item.File.Size));
+            progress?.Report((done++, plan.Count, item.File.RealName, item.File.Size, item.File.Size));
         }
         _cache.Save();
     }

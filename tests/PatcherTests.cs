@@ -108,6 +108,9 @@ public sealed class PatcherTests : IDisposable
 
         Assert.Equal(["gone.mul Delete", "new.cfg Download", "short.mul Download", "other.mul Download"],
             plan.Select(p => $"{p.File.RealName} {p.Action}"));
+
+        var ex = await Assert.ThrowsAsync<IOException>(() => NewPatcher().PlanAsync([new("data/../../-gone.mul", "", "", 1)], null, default));
+        Assert.Equal("data/../../gone.mul is outside the install folder", ex.Message);
     }
 
     [Fact]
