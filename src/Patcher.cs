@@ -88,8 +88,8 @@ public sealed class Patcher
         }
 
         // Windows-only folders are skipped.
-        string[] stale = ["ClassicUO", "Razor", "RazorCE", "RazorEnhanced", "Steam", "GDF", "patcher", "notes"];
-        if (stale.Any(Is))
+        string[] windowsOnly = ["ClassicUO", "Razor", "RazorCE", "RazorEnhanced", "Steam", "GDF", "patcher", "notes"];
+        if (windowsOnly.Any(Is))
             return false;
 
         if (top.Length == 0)
