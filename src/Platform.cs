@@ -53,7 +53,7 @@ public static class Platform
             {
                 "-uopath", installPath,
                 "-ip", "shard.example",
-                "-port", 2595.ToString(),
+                "-port", "2595",
                 "-plugins", "",
             },
         });
